@@ -9,6 +9,14 @@ using System.Threading.Tasks;
 namespace ReagDesk.Core
 {
     /// <summary>
+    /// A structured log sink. Only event names, ids and status words are written, never user text.
+    /// </summary>
+    public interface ILog
+    {
+        void Write(string level, string eventName, string correlationId, string status, long latencyMs = 0);
+    }
+
+    /// <summary>
     /// Writes one JSON object per line. Console and file output are serialized by one lock.
     /// </summary>
     public sealed class JsonLog : ILog

@@ -40,13 +40,13 @@ namespace ReagDesk.Core
             // 65535 inclusive.
             if (!Enum.IsDefined(typeof(InputKind), Kind) || X < 0 || X > 0xffff || Y < 0 || Y > 0xffff)
                 throw new InvalidDataException("Invalid input coordinates or kind.");
-            if ((Kind == InputKind.ButtonDown || Kind == InputKind.ButtonUp) && (Button < 1 || Button > 3))
+            if ((Kind == InputKind.MouseDown || Kind == InputKind.MouseUp) && (Button < 1 || Button > 3))
                 throw new InvalidDataException("Invalid mouse button.");
             // Accepted key codes run from 8 through 254 inclusive.
             if ((Kind == InputKind.KeyDown || Kind == InputKind.KeyUp) && (Key < 8 || Key > 0xfe))
                 throw new InvalidDataException("Invalid virtual key.");
             // For example, a delta of 1200 passes and 1201 is rejected.
-            if (Kind == InputKind.Wheel && (Delta < -1200 || Delta > 1200))
+            if (Kind == InputKind.MouseWheel && (Delta < -1200 || Delta > 1200))
                 throw new InvalidDataException("Invalid wheel delta.");
             // Carriage return, line feed and tab are the only control characters allowed. Length
             // counts UTF-16 units, so a surrogate pair uses two of the 256.
