@@ -657,7 +657,7 @@ namespace ReagDesk.Client
             // been replaced or stopped.
             current.Message += packet =>
             {
-                if (packet.Type == MessageType.Video)
+                if (packet.Type == MessageType.Frame)
                 {
                     viewer?.OfferFrame(packet.Payload);
                     return;
@@ -733,7 +733,7 @@ namespace ReagDesk.Client
 
             switch (packet.Type)
             {
-                case MessageType.Invitation:
+                case MessageType.CreatePin:
                     code.Text = Protocol.DisplayCode(message.Code);
                     hasInvitation = true;
                     invitation.Visible = true;
@@ -743,11 +743,11 @@ namespace ReagDesk.Client
                     state.Text = "Share this code with your technician. Waiting for their request…";
                     break;
 
-                case MessageType.Consent:
+                case MessageType.JoinRequest:
                     ShowConsent(current, message.Name);
                     break;
 
-                case MessageType.Approved:
+                case MessageType.Accepted:
                     consent?.Close();
                     consent = null;
                     if (host)
@@ -771,7 +771,7 @@ namespace ReagDesk.Client
 
                 // On the sharing side this message means input was refused, so control falls back
                 // to view only.
-                case MessageType.Control:
+                case MessageType.ControlChanged:
                     if (host)
                     {
                         updating = true;
@@ -785,7 +785,7 @@ namespace ReagDesk.Client
                     }
                     break;
 
-                case MessageType.QualityProfile:
+                case MessageType.QualityChanged:
                     if (!host)
                     {
                         viewer?.UpdateQuality();

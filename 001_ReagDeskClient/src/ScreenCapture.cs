@@ -24,7 +24,7 @@ namespace ReagDesk.Client
         /// <summary>Captures the primary display with the default profile.</summary>
         public static byte[] Capture()
         {
-            return Capture(DisplayTarget.PrimaryDisplay(), VideoProfile.For(PictureQuality.Fast));
+            return Capture(DisplayTarget.PrimaryDisplay(), VideoProfile.For(PictureQuality.Balanced));
         }
 
         public static byte[] Capture(DisplayTarget target, VideoProfile profile)
