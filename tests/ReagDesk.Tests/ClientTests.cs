@@ -34,14 +34,20 @@ namespace ReagDesk.Tests
         /// <summary>
         /// The lines that the user32 stand-in's SendInput writes to standard error while action runs.
         /// </summary>
-        internal static string[] SentInput(Action action)
+        internal static string[] SentInput(Action action, int awaited = 0)
         {
             string path = Path.GetTempFileName();
             int saved = dup(2), file = open(path, 0x241, 0x1a4);
             dup2(file, 2);
-            try { action(); }
+            string[] Lines() => File.ReadAllLines(path).Where(line => line.StartsWith("SendInput ", StringComparison.Ordinal)).ToArray();
+            try
+            {
+                action();
+                // Input from another connection arrives later; wait for the lines it should give.
+                for (var watch = Stopwatch.StartNew(); Lines().Length < awaited && watch.ElapsedMilliseconds < 20000;) System.Threading.Thread.Sleep(20);
+            }
             finally { dup2(saved, 2); close(file); close(saved); }
-            var lines = File.ReadAllLines(path).Where(line => line.StartsWith("SendInput ", StringComparison.Ordinal)).ToArray();
+            var lines = Lines();
             File.Delete(path);
             return lines;
         }
