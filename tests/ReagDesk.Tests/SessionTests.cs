@@ -38,6 +38,7 @@ namespace ReagDesk.Tests
             { UseShellExecute = false, RedirectStandardOutput = true });
             for (string line; (line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("Website:", StringComparison.Ordinal);)
                 if (line.StartsWith("Certificate pin: ", StringComparison.Ordinal)) Pin = line.Substring(17);
+            if (Pin == null) throw new InvalidOperationException("The relay stand-in " + relay + " did not start.");
         }
 
         private static int FreePort()
