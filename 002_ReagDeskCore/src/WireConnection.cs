@@ -167,8 +167,9 @@ namespace ReagDesk.Core
                     if (result.EndOfMessage) break;
                 }
                 if (message.Length == 0) throw new InvalidDataException("Empty relay message.");
-                var bytes = message.ToArray();
-                var payload = new byte[bytes.Length - 1];
+                // The payload is copied once, straight out of the stream's buffer after the type byte.
+                var bytes = message.GetBuffer();
+                var payload = new byte[message.Length - 1];
                 Buffer.BlockCopy(bytes, 1, payload, 0, payload.Length);
                 return new Packet((MessageType)bytes[0], payload);
             }
