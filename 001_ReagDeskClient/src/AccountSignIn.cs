@@ -73,9 +73,9 @@ namespace ReagDesk.Client
                 DialogResult = DialogResult.OK;
             }
             catch (OperationCanceledException) { }
-            catch (Exception ex) when (ex is InvalidOperationException || ex is TimeoutException) { status.Text = ex.Message; }
             catch (Exception ex) when (ex is WebException || ex is InvalidDataException || ex is KeyNotFoundException || ex is FormatException || ex is InvalidCastException)
             { if (!cancel.IsCancellationRequested) status.Text = "The website did not accept the sign-in. Close this window and sign in again."; }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is TimeoutException) { status.Text = ex.Message; }
         }
 
         private async Task Exchange(string code, string verifier)

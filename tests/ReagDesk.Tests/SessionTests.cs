@@ -154,18 +154,15 @@ namespace ReagDesk.Tests
             // The dialog awaits on its own thread, as it does under Application.Run.
             OnWindowsForms(() =>
             {
+                // A code the website refuses shows the dialog's own message, not the web error.
+                using (var refused = new AccountSignIn(relay.Website))
+                {
+                    Assert.Equal(DialogResult.Cancel, SignIn(refused, "notarealcode"));
+                    Assert.Equal("The website did not accept the sign-in. Close this window and sign in again.", ClientTests.Field<Label>(refused, "status").Text);
+                }
                 using (var dialog = new AccountSignIn(relay.Website))
                 {
-                    var browser = Task.Run(() =>
-                    {
-                        string address = "";
-                        for (var watch = Stopwatch.StartNew(); address.Length == 0 && watch.ElapsedMilliseconds < 20000; Thread.Sleep(20))
-                            if (dialog.IsHandleCreated) address = (string)dialog.Invoke(new Func<string>(() => ClientTests.Field<TextBox>(dialog, "address").Text));
-                        // The site signs the account in and redirects to the client's loopback callback.
-                        using (var response = WebRequest.Create(address).GetResponse()) return ((HttpWebResponse)response).StatusCode;
-                    });
-                    Assert.Equal(DialogResult.OK, dialog.ShowDialog());
-                    Assert.Equal(HttpStatusCode.OK, browser.Result);
+                    Assert.Equal(DialogResult.OK, SignIn(dialog));
                     Assert.Equal("technician@localhost", dialog.Email);
                     Assert.True(dialog.Expires > DateTimeOffset.UtcNow.AddMinutes(30));
                     token = dialog.AccessToken;
@@ -183,6 +180,36 @@ namespace ReagDesk.Tests
             technician.Session.Dispose();
             Assert.Equal("The remote support session has ended.", host.Ended());
             await Assert.ThrowsAsync<WebSocketException>(() => WireConnection.Connect(relay.Website, 0, null, CancellationToken.None, "forged"));
+        }
+
+        /// <summary>
+        /// Shows the dialog and plays the browser: the site signs the account in and redirects to the
+        /// client's loopback callback, with the code replaced when one is given. A dialog that stays
+        /// open is closed once it has said why.
+        /// </summary>
+        private static DialogResult SignIn(AccountSignIn dialog, string code = null)
+        {
+            T OnDialog<T>(Func<T> read) => (T)dialog.Invoke(read);
+            var browser = Task.Run(() =>
+            {
+                string address = "";
+                for (var watch = Stopwatch.StartNew(); address.Length == 0 && watch.ElapsedMilliseconds < 20000; Thread.Sleep(20))
+                    if (dialog.IsHandleCreated) address = OnDialog(() => ClientTests.Field<TextBox>(dialog, "address").Text);
+                var site = (HttpWebRequest)WebRequest.Create(address);
+                site.AllowAutoRedirect = false;
+                string callback;
+                using (var response = site.GetResponse()) callback = response.Headers[HttpResponseHeader.Location];
+                if (code != null) callback = callback.Substring(0, callback.IndexOf("&code=", StringComparison.Ordinal) + 6) + code;
+                using (var response = WebRequest.Create(callback).GetResponse()) Assert.Equal(HttpStatusCode.OK, ((HttpWebResponse)response).StatusCode);
+                if (code == null) return;
+                var status = ClientTests.Field<Label>(dialog, "status");
+                var working = new[] { "Waiting for the browser sign-in…", "Open the address above in your browser to sign in.", "Finishing sign-in…" };
+                for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 20000 && working.Contains(OnDialog(() => status.Text)); Thread.Sleep(20)) { }
+                OnDialog(() => { dialog.Close(); return 0; });
+            });
+            var result = dialog.ShowDialog();
+            browser.Wait();
+            return result;
         }
 
         private static void OnWindowsForms(Action action)
