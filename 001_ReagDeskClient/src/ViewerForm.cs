@@ -165,9 +165,8 @@ namespace ReagDesk.Client
         {
             var sample = session.Statistics.Sample();
             var culture = System.Globalization.CultureInfo.InvariantCulture;
-            // The "hh" format shows only the hours part of the duration, so a session longer than
-            // a day loses the whole days.
-            var elapsed = sample.Duration.ToString(@"hh\:mm\:ss", culture);
+            // Whole hours are counted from TotalHours, so a session longer than a day keeps its days.
+            var elapsed = ((int)sample.Duration.TotalHours).ToString("00", culture) + sample.Duration.ToString(@"\:mm\:ss", culture);
             var latency = sample.RelayLatencyMs is { } millis
                 ? millis.ToString("0", culture) + " ms"
                 : "measuring…";

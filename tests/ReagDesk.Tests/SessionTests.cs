@@ -180,6 +180,12 @@ namespace ReagDesk.Tests
             technician.Session.Dispose();
             Assert.Equal("The remote support session has ended.", host.Ended());
             await Assert.ThrowsAsync<WebSocketException>(() => WireConnection.Connect(relay.Website, 0, null, CancellationToken.None, "forged"));
+            // A website that goes away mid-session is a lost connection, not a capture failure.
+            var gone = new RelayFixture();
+            var alone = new Side(true);
+            await Share(alone, gone.Website);
+            gone.Dispose();
+            Assert.Equal("Connection lost or invalid data received. Start a new session to reconnect.", alone.Ended());
         }
 
         /// <summary>
