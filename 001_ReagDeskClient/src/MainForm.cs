@@ -632,10 +632,10 @@ namespace ReagDesk.Client
                 // A loopback website address skips sign-in. Any other website needs a token that
                 // exists, belongs to the current server text and has not expired. Otherwise the
                 // sign-in dialog is shown and cancelling it aborts the start.
-                bool local_test =
+                bool loopbackWebsite =
                     new Uri(server.Text.Trim()).IsLoopback;
 
-                if (!local_test &&
+                if (!loopbackWebsite &&
                     (
                         accessToken == null ||
                         signedInServer != server.Text.Trim() ||

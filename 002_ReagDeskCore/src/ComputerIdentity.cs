@@ -85,15 +85,15 @@ namespace ReagDesk.Core
                 }
                 // A file of any other length is rejected without being overwritten.
                 if (stream.Length != 32) throw new InvalidDataException("Invalid stored computer identifier.");
-                var value2 = new byte[32]; int offset = 0;
-                while (offset < value2.Length)
+                var stored = new byte[32]; int offset = 0;
+                while (offset < stored.Length)
                 {
-                    int read = stream.Read(value2, offset, value2.Length - offset);
+                    int read = stream.Read(stored, offset, stored.Length - offset);
                     // EndOfStreamException is an IOException, so a short read is retried.
                     if (read == 0) throw new EndOfStreamException();
                     offset += read;
                 }
-                return Normalize(Encoding.ASCII.GetString(value2));
+                return Normalize(Encoding.ASCII.GetString(stored));
             }
         }
     }
