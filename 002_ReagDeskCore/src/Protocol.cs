@@ -7,12 +7,12 @@ using System.Web.Script.Serialization;
 namespace ReagDesk.Core
 {
     /// <summary>
-    /// JSON body of every control packet. Version starts at 2 to match Protocol.Version, and unset
-    /// fields serialize with their defaults.
+    /// JSON body of every control packet. Version starts at Protocol.Version, and unset fields
+    /// serialize with their defaults.
     /// </summary>
     public sealed class ControlMessage
     {
-        public int Version { get; set; } = 2;
+        public int Version { get; set; } = Protocol.Version;
         public string Code { get; set; }
         public string Name { get; set; }
         public string DeviceId { get; set; }
