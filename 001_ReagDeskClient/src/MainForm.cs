@@ -41,12 +41,8 @@ namespace ReagDesk.Client
                 int id);
 
         readonly TextBox
-            server = new TextBox
-            {
-            },
-            pin = new TextBox
-            {
-            },
+            server = new TextBox(),
+            pin = new TextBox(),
             code = new TextBox
             {
                 ReadOnly = true,
@@ -151,7 +147,7 @@ namespace ReagDesk.Client
         public MainForm(ILog logger)
         {
             log = logger;
-            Text = "ReagDesk 0.4.4" + " • Remote support";
+            Text = "ReagDesk 0.4.4 • Remote support";
             ClientSize = new Size(1000, 550);
             MinimumSize = new Size(1016, 589);
             StartPosition = FormStartPosition.CenterScreen;
@@ -249,7 +245,7 @@ namespace ReagDesk.Client
                 string fallback)
         {
             // Environment variable wins over app.config, which wins over the fallback.
-            return System.Environment.GetEnvironmentVariable(env)
+            return Environment.GetEnvironmentVariable(env)
                 ?? ConfigurationManager.AppSettings[key]
                 ?? fallback;
         }

@@ -23,7 +23,7 @@ namespace ReagDesk.Client
                 {
                     // Remote access ends before the log write and the blocking message box, so
                     // nothing is shared while the user reads the dialog.
-                    if (form as MainForm != null) ((MainForm)form).EndRemoteAccess();
+                    (form as MainForm)?.EndRemoteAccess();
                 }
                 // Only the exception type name is logged, not its message.
                 log.Write("ERROR", "ui_failure", "client", e.Exception.GetType().Name);

@@ -252,10 +252,9 @@ namespace ReagDesk.Client
             dialog.Controls.Add(help);
             if (dialog.ShowDialog(this) == DialogResult.OK && editor.Text.Length > 0)
             {
-                var input = new RemoteInput { Kind = InputKind.Text, Text = editor.Text };
                 try
                 {
-                    session.QueueInput(input);
+                    session.QueueInput(new RemoteInput { Kind = InputKind.Text, Text = editor.Text });
                 }
                 catch (System.IO.InvalidDataException exception)
                 {
